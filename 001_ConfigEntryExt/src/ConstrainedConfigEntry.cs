@@ -1,0 +1,28 @@
+using System;
+using BepInEx;
+using BepInEx.Configuration;
+
+namespace ConfigEntryExt;
+
+/// <summary>
+/// A setting whose value is limited by a constraint; the constraint is fixed when the instance is
+/// built.
+/// </summary>
+public sealed class ConstrainedConfigEntry<TValue, TConstraint> : ConfigEntryExt<TValue>
+    where TValue : IComparable
+    where TConstraint : IEntryConstraint<TValue>
+{
+    public ConstrainedConfigEntry(string section, string name, string description, TValue defaultValue, TConstraint constraint) : base(section, name, description, defaultValue)
+    {
+        Constraint = constraint;
+    }
+
+    public TConstraint Constraint { get; }
+
+    public override ConfigEntry<TValue> RegisterFor(BaseUnityPlugin plugin)
+    {
+        // Passing the constraint's rule lets BepInEx clamp values read from the file and list the
+        // allowed values in the description.
+        return plugin.Config.Bind(Section, Name, Default, new ConfigDescription(Description, Constraint.AcceptableValue));
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace StackFix.Utils
+{
+	internal static class StringUtils
+	{
+		public static string ToCapital(this string str)
+		{
+
+			// "hELLO" becomes "Hello". An empty string throws from Substring.
+			return str.Substring(0, 1).ToUpper() + str.Substring(1).ToLower();
+		}
+	}
+}
