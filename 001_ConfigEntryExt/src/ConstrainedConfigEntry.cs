@@ -12,7 +12,7 @@ public sealed class ConstrainedConfigEntry<TValue, TConstraint> : ConfigEntryExt
     where TValue : IComparable
     where TConstraint : IEntryConstraint<TValue>
 {
-    public ConstrainedConfigEntry(string section, string name, string description, TValue defaultValue, TConstraint constraint) : base(section, name, description, defaultValue)
+    public ConstrainedConfigEntry(string section, string key, string description, TValue defaultValue, TConstraint constraint) : base(section, key, description, defaultValue)
     {
         Constraint = constraint;
     }
@@ -23,6 +23,6 @@ public sealed class ConstrainedConfigEntry<TValue, TConstraint> : ConfigEntryExt
     {
         // Passing the constraint's rule lets BepInEx clamp values read from the file and list the
         // allowed values in the description.
-        return plugin.Config.Bind(Section, Name, Default, new ConfigDescription(Description, Constraint.AcceptableValue));
+        return ConfigEntry = plugin.Config.Bind(Section, Name, Default, new ConfigDescription(DescriptionModifiers.Apply(Description), Constraint.AcceptableValue));
     }
 }

@@ -32,7 +32,7 @@ namespace StackFix.Compat
         /// Patterns are pairs of string replacement sets.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
-        public static List<LanguageAPI.LanguageOverlay> ApplyQualityDescriptionOverlays(ItemDef itemDef, ReplacementPattern[] patterns)
+        public static List<LanguageAPI.LanguageOverlay> ApplyQualityDescriptionOverlays(ItemDef itemDef, params ReplacementPattern[] patterns)
         {
             // Tokens follow ITEM_<NAME>_<TIER>_DESC in upper case, e.g. name "Abc" and tier
             // Uncommon give "ITEM_ABC_UNCOMMON_DESC".

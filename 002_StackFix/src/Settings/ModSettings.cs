@@ -55,7 +55,7 @@ namespace StackFix.Settings
                 "Determines how the effect will scale based on the number of stacks you have of the item.",
                 "",
                 string.Join("\n", choices.Select(
-                    t => "* " + ItD.UserSetting(t) + ": " + (descs.TryGetValue(t, out var desc) ? desc : ItD.Sub("description not available")) + "."
+                    t => "* " + ItD.UserSetting(t.ToString()) + ": " + (descs.TryGetValue(t, out var desc) ? desc : ItD.Sub("description not available")) + "."
                 ))
             );
         }

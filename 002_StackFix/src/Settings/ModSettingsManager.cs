@@ -42,7 +42,7 @@ namespace StackFix.Settings
 
             // Each fix binds its own entries here, before ItemFixManager initializes it. Enabled
             // reads FixEnabled, so using a fix before this step throws.
-            foreach (IItemFix itemFix in ItemFixManager.ItemFixes)
+            foreach (Items.IItemFix itemFix in ItemFixManager.ItemFixes)
             {
                 itemFix.RegisterSettings(plugin);
             }

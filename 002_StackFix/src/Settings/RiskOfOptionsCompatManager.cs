@@ -6,7 +6,7 @@ using RiskOfOptions.Options;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-namespace StackFix.Settings
+namespace StackFix.Compat
 {
     internal static class RiskOfOptionsCompatManager
     {

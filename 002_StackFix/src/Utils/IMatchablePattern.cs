@@ -7,4 +7,6 @@ namespace StackFix.Utils
         /// </summary>
         MatchResult Match(string input, int startIndex = 0);
     }
+
+    internal record MatchResult(bool Success, int Index, int Length);
 }

@@ -12,13 +12,13 @@ namespace StackFix.Utils;
 internal record ReplacementPattern(IMatchablePattern Pattern, string ReplacementFormat,
 	params IEnumerable<object> ReplacementArgs)
 {
-	public ReplacementPattern(string Pattern, string ReplacementFormat, params IEnumerable<object> ReplacementArgs) : this(
-		new StringPattern(Pattern), ReplacementFormat, ReplacementArgs)
+	public ReplacementPattern(string searchPattern, string formatString, params IEnumerable<object> arguments) : this(
+		new StringPattern(searchPattern), formatString, arguments)
 	{
 	}
 
-	public ReplacementPattern(Regex Pattern, string ReplacementFormat, params IEnumerable<object> ReplacementArgs) :
-		this(new RegexPattern(Pattern), ReplacementFormat, ReplacementArgs)
+	public ReplacementPattern(Regex searchPattern, string formatString, params IEnumerable<object> arguments) :
+		this(new RegexPattern(searchPattern), formatString, arguments)
 	{
 	}
 

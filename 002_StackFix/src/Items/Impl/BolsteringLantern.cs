@@ -57,10 +57,10 @@ namespace StackFix.Items.Impl
             RiskOfOptionsCompat.AddCheckboxOption(ModSettings.BolsteringLanternFixEnabled);
             // Attack speed settings are in percent points. The hooks multiply by 0.01, so 6.5
             // becomes 0.065.
-            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternAttackSpeedBase, new AddFloatSliderOptionConfig(percentage: false, format: "{0:0.##}", prefix: "", postfix: "%", step: 0.01f));
-            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternAttackSpeedStack, new AddFloatSliderOptionConfig(percentage: false, format: "+{0:0.##}%", prefix: "", postfix: "", step: 0.01f));
+            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternAttackSpeedBase, new AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "", Suffix: "%", Step: 0.01f));
+            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternAttackSpeedStack, new AddFloatSliderOptionConfig(FormatString: "+{0:0.##}%", Prefix: "", Suffix: "", Step: 0.01f));
             RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternCharacterCountMaxBase);
-            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternCharacterCountMaxStack, new AddIntSliderOptionConfig(percentage: false, format: "{0}", prefix: "+", postfix: ""));
+            RiskOfOptionsCompat.AddSliderOption(ModSettings.BolsteringLanternCharacterCountMaxStack, new AddIntSliderOptionConfig(FormatString: "{0}", Prefix: "+", Suffix: ""));
         }
 
         protected override void RegisterLookingGlassStats()

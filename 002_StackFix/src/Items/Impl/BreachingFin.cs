@@ -56,12 +56,12 @@ namespace StackFix.Items.Impl
 			RiskOfOptionsCompat.AddCheckboxOption(ModSettings.BreachingFinFixEnabled);
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinAirLaunchesBase);
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinAirLaunchesStack);
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageBase,          new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", suffix: "%", normalizationFactor: 0.01f));
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageStack,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", prefix: "+", suffix: "%", normalizationFactor: 0.01f));
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownBase,        new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.#}s", normalizationFactor: VANILLA_DAMAGE_BASE));
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownStack,       new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", prefix: "+", suffix: "%", normalizationFactor: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageBase,          new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Suffix: "%", Step: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageStack,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "+", Suffix: "%", Step: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownBase,        new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Step: VANILLA_DAMAGE_BASE));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownStack,       new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "+", Suffix: "%", Step: 0.01f));
 			RiskOfOptionsCompat.AddChoiceOption(ModSettings.BreachingFinCooldownStackType);
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownCap,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", suffix: "s", normalizationFactor: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownCap,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Suffix: "s", Step: 0.01f));
 		}
 
 		protected override void RegisterLookingGlassStats()
@@ -69,10 +69,10 @@ namespace StackFix.Items.Impl
 			LookingGlassCompat.AddItem(
 				ItemDef,
 				new LookingGlassCompat.StatEntry<Func<int, float>>(
-					statName: "Airborne Launches",
-					statType: LookingGlassCompat.StatType.Utility,
-					units: LookingGlassCompat.StatUnits.Number,
-					getStatValue: itemCount =>
+					"Airborne Launches",
+					LookingGlassCompat.StatType.Utility,
+					LookingGlassCompat.StatUnits.Number,
+					itemCount =>
 					{
 						float baseLaunches = airLaunchesBase.Value;
 						float stackLaunches = airLaunchesStack.Value;
@@ -80,10 +80,10 @@ namespace StackFix.Items.Impl
 					}
 				),
 				new LookingGlassCompat.StatEntry<Func<int, float>>(
-					statName: "Bonus Damage per Launch",
-					statType: LookingGlassCompat.StatType.Damage,
-					units: LookingGlassCompat.StatUnits.Percentage,
-					getStatValue: itemCount =>
+					"Bonus Damage per Launch",
+					LookingGlassCompat.StatType.Damage,
+					LookingGlassCompat.StatUnits.Percentage,
+					itemCount =>
 					{
 						// The settings hold percents, but Percentage units expect a fraction, so a
 						// setting of 10 becomes 0.1.
@@ -93,10 +93,10 @@ namespace StackFix.Items.Impl
 					}
 				),
 				new LookingGlassCompat.StatEntry<Func<int, float>>(
-					statName: "Cooldown",
-					statType: LookingGlassCompat.StatType.Utility,
-					units: LookingGlassCompat.StatUnits.Seconds,
-					getStatValue: itemCount =>
+					"Cooldown",
+					LookingGlassCompat.StatType.Utility,
+					LookingGlassCompat.StatUnits.Seconds,
+					itemCount =>
 					{
 						float cooldownCap = this.cooldownCap.Value;
 						float cooldownBase = this.cooldownBase.Value;
@@ -134,8 +134,8 @@ namespace StackFix.Items.Impl
 				LanguageAPI.AddOverlay(ItemDef.descriptionToken,
 					$"Grounded enemies hit with any {ItD.Utility("skill")} are {ItD.Utility("launched")} and {ItD.Utility("stunned")}. " +
 					$"Enemies hit while airborne are {ItD.Utility("launched")} again up to {ItD.Utility($"{baseLaunches} times")}{ItD.Stack(stackLaunches, "{0:+0.##;-0.##}", VANILLA_DAMAGE_BASE)}. " +
-					$"Launched enemies take increased damage by {ItD.Damage($"{baseDamage}%")}{ItD.Stack(stackDamage, "{0:+0.##;-0.##}", VANILLA_DAMAGE_BASE)} from all sources per launch. " +
-					$"Recharges after {ItD.Utility($"{cooldownBase}s")}{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", vanillaStackValue: VANILLA_DAMAGE_BASE)}.");
+					$"Launched enemies take increased damage by {ItD.Damage($"{baseDamage}%")}{ItD.Stack(stackDamage, "+{0:0.##}%", VANILLA_DAMAGE_BASE)} from all sources per launch. " +
+					$"Recharges after {ItD.Utility($"{cooldownBase}s")}{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_BASE)}.");
 
 			// Quality descriptions are patched by search patterns keyed to the vanilla wording ("2
 			// times (+1 per stack)", the damage percent and "15s"). If that wording changes, the
@@ -161,11 +161,11 @@ namespace StackFix.Items.Impl
 						]),
 					new ReplacementPattern(
 						searchPattern: ItD.Utility("15s"),
-						formatString: ItD.Utility("{0}s"),
+						formatString: ItD.Utility("{0}s") + "{1}",
 						arguments:
 						[
 							ItD.V<float>(cooldownBase),
-							ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", vanillaStackValue: VANILLA_DAMAGE_BASE)
+							ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_BASE)
 						]));
 				// The base overlay comes first and the quality overlays follow it.
 				return [baseOverlay, .. qualityOverlays];
@@ -332,8 +332,8 @@ namespace StackFix.Items.Impl
 
 			float cooldownBase       = this.cooldownBase.Value;
 			float cooldownStack      = this.cooldownStack.Value * 0.01f;
-			// The cap setting is scaled by 0.01 here, so a setting of 100 gives a floor of 1.
-			float cooldownMin        = cooldownCap.Value       * 0.01f;
+			// The cap setting is in seconds, like the stat display's floor.
+			float cooldownMin        = cooldownCap.Value;
 			ModSettings.BreachingFinCooldownStacking cooldownStackType  = this.cooldownStackType.Value;
 
 			// Exponential uses itemCount - 1 as the exponent: one stack gives exponent 0 and three

@@ -48,8 +48,8 @@ namespace StackFix.Items.Impl
 		public override void RegisterRiskOfOptionsSettings()
 		{
 			RiskOfOptionsCompat.AddCheckboxOption(ModSettings.ChanceDollFixEnabled);
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.ChanceDollChanceBase,   new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", suffix: "%", normalizationFactor: 0.01f));
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.ChanceDollChanceStack,  new RiskOfOptionsCompat.AddFloatSliderOptionConfig(isPercentage: false, formatString: "{0:0.##}", prefix: "+", suffix: "%", normalizationFactor: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.ChanceDollChanceBase,   new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Suffix: "%", Step: 0.01f));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.ChanceDollChanceStack,  new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "+", Suffix: "%", Step: 0.01f));
 			RiskOfOptionsCompat.AddChoiceOption(ModSettings.ChanceDollChanceStackType);
 		}
 
@@ -58,10 +58,10 @@ namespace StackFix.Items.Impl
 			LookingGlassCompat.AddProcChanceItem(
 				ItemDef,
 				new LookingGlassCompat.StatEntry<Func<float, int, float>>(
-					statName: "Chance",
-					statType: LookingGlassCompat.StatType.Utility, // Under normal circumstances it doesn't scale, so call it a utility stat
-					units: LookingGlassCompat.StatUnits.Percentage,
-					getStatValue: (luck, itemCount) =>
+					"Chance",
+					LookingGlassCompat.StatType.Utility, // Under normal circumstances it doesn't scale, so call it a utility stat
+					LookingGlassCompat.StatUnits.Percentage,
+					(luck, itemCount) =>
 					{
 						// The tooltip works in fractions (40 becomes 0.4), and luck is applied
 						// afterwards through LuckChance.

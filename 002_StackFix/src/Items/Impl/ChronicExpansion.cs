@@ -53,12 +53,10 @@ sealed class ChronicExpansion : ItemFix
 		AddSliderOption(ModSettings.ChronicExpansionDamageBase, new AddFloatSliderOptionConfig()
 		{
 			FormatString = "{0:0.##}%",
-			DefaultValue = VANILLA_DAMAGE_STACK
 		});
 		AddSliderOption(ModSettings.ChronicExpansionDamageStack, new AddFloatSliderOptionConfig()
 		{
 			FormatString = "+{0:0.##}%",
-			DefaultValue = VANILLA_DAMAGE_STACK
 		});
 
 		AddSliderOption(ModSettings.ChronicExpansionComboMaxBase);

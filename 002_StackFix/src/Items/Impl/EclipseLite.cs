@@ -50,14 +50,12 @@ sealed class EclipseLite : ItemFix
 		{
 			FormatString = "{0:0.##}",
 			Suffix = "%",
-			DefaultValue = VANILLA_BARRIER_BASE
 		});
 		AddSliderOption(ModSettings.EclipseLiteBarrierStack, new AddFloatSliderOptionConfig()
 		{
 			FormatString = "{0:0.##}",
 			Prefix = "+",
 			Suffix = "%",
-			DefaultValue = VANILLA_BARRIER_BASE
 		});
 
 		AddChoiceOption(ModSettings.EclipseLiteBarrierStackType);

@@ -111,9 +111,9 @@ namespace StackFix.Items.Impl
                 ModSettings.LuminousShotChargesMaxStack,
                 new RiskOfOptionsCompat.AddIntSliderOptionConfig()
                 {
-                    format = "{0}",
-                    prefix = "+",
-                    suffix = ""
+                    FormatString = "{0}",
+                    Prefix = "+",
+                    Suffix = ""
                 }
             );
 
@@ -121,7 +121,7 @@ namespace StackFix.Items.Impl
                 ModSettings.LuminousShotDamageBase,
                 new RiskOfOptionsCompat.AddFloatSliderOptionConfig()
                 {
-                    format = "{0:0.#}%"
+                    FormatString = "{0:0.#}%"
                 }
             );
 
@@ -129,7 +129,7 @@ namespace StackFix.Items.Impl
                 ModSettings.LuminousShotDamageStack,
                 new RiskOfOptionsCompat.AddFloatSliderOptionConfig()
                 {
-                    format = "+{0:0.#}%"
+                    FormatString = "+{0:0.#}%"
                 }
             );
 
@@ -137,9 +137,9 @@ namespace StackFix.Items.Impl
                 ModSettings.LuminousShotCooldownReductionBase,
                 new RiskOfOptionsCompat.AddFloatSliderOptionConfig()
                 {
-                    format = "{0:0.##}",
-                    suffix = "%",
-                    rescale = 0.01f
+                    FormatString = "{0:0.##}",
+                    Suffix = "%",
+                    Step = 0.01f
                 }
             );
 
@@ -147,10 +147,10 @@ namespace StackFix.Items.Impl
                 ModSettings.LuminousShotCooldownReductionStack,
                 new RiskOfOptionsCompat.AddFloatSliderOptionConfig()
                 {
-                    format = "{0:0.##}",
-                    prefix = "+",
-                    suffix = "%",
-                    rescale = 0.01f
+                    FormatString = "{0:0.##}",
+                    Prefix = "+",
+                    Suffix = "%",
+                    Step = 0.01f
                 }
             );
 

@@ -63,18 +63,14 @@ namespace StackFix.Items.Impl
             // Settings hold percents (4 means 4%), so percentage scaling is off and "%" is only a
             // suffix.
             RiskOfOptionsCompat.AddSliderOption(ModSettings.SonorousWhispersChanceBase, new RiskOfOptionsCompat.AddFloatSliderOptionConfig(
-                percentage: false,
-                format: "{0:0.##}",
-                prefix: "",
-                suffix: "%",
-                defaultValue: VANILLA_CHANCE_STACK
+                FormatString: "{0:0.##}",
+                Prefix: "",
+                Suffix: "%"
             ));
             RiskOfOptionsCompat.AddSliderOption(ModSettings.SonorousWhispersChanceStack, new RiskOfOptionsCompat.AddFloatSliderOptionConfig(
-                percentage: false,
-                format: "{0:0.##}",
-                prefix: "+",
-                suffix: "%",
-                defaultValue: VANILLA_CHANCE_STACK
+                FormatString: "{0:0.##}",
+                Prefix: "+",
+                Suffix: "%"
             ));
             RiskOfOptionsCompat.AddChoiceOption(ModSettings.SonorousWhispersChanceStackType);
         }
@@ -83,16 +79,16 @@ namespace StackFix.Items.Impl
         {
             LookingGlassCompat.AddProcChanceItem(ItemDef, [
                 new LookingGlassCompat.StatEntry<Func<float, int, float>>(
-                    association: "Large Monster Drop Chance",
-                    type: LookingGlassCompat.StatType.Utility,
-                    units: LookingGlassCompat.StatUnits.Percentage,
-                    aggregator: (_, _) => 1f
+                    "Large Monster Drop Chance",
+                    LookingGlassCompat.StatType.Utility,
+                    LookingGlassCompat.StatUnits.Percentage,
+                    (_, _) => 1f
                 ),
                 new LookingGlassCompat.StatEntry<Func<float, int, float>>(
-                    association: "Elite Drop Chance",
-                    type: LookingGlassCompat.StatType.Utility,
-                    units: LookingGlassCompat.StatUnits.Percentage,
-                    aggregator: (float luck, int itemCount) =>
+                    "Elite Drop Chance",
+                    LookingGlassCompat.StatType.Utility,
+                    LookingGlassCompat.StatUnits.Percentage,
+                    (float luck, int itemCount) =>
                     {
                         // Converts percents to fractions, e.g. 4 becomes 0.04. That is why
                         // Hyperbolic is used here, while the hook, which works in percents, uses

@@ -70,19 +70,19 @@ namespace StackFix.Items.Impl
         {
             RiskOfOptionsCompat.AddCheckboxOption(WarpedEchoFixEnabled);
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoDamageReductionBase,
-                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(stepSize: 0.01f, formatString: "{0:0.##}", suffix: "%"));
+                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(Step: 0.01f, FormatString: "{0:0.##}", Suffix: "%"));
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoDamageReductionStack,
-                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(prefix: "+", stepSize: 0.01f, formatString: "{0:0.##}", suffix: "%"));
+                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(Prefix: "+", Step: 0.01f, FormatString: "{0:0.##}", Suffix: "%"));
             RiskOfOptionsCompat.AddChoiceOption(WarpedEchoDamageReductionStackType);
             
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoDamageSpreadBase);
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoDamageSpreadStack,
-                new RiskOfOptionsCompat.AddIntSliderOptionConfig(prefix: "+", suffix: ""));
+                new RiskOfOptionsCompat.AddIntSliderOptionConfig(Prefix: "+", Suffix: ""));
 
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoCooldownBase,
-                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(formatString: "{0:0.#}s", suffix: "", stepSize: VANILLA_DAMAGE_REDUCTION_BASE));
+                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Suffix: "", Step: VANILLA_DAMAGE_REDUCTION_BASE));
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoCooldownStack,
-                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(prefix: "+", stepSize: 0.01f, formatString: "{0:0.##}", suffix: "%"));
+                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(Prefix: "+", Step: 0.01f, FormatString: "{0:0.##}", Suffix: "%"));
             RiskOfOptionsCompat.AddChoiceOption(WarpedEchoCooldownStackType);
         }
         #endregion
@@ -182,10 +182,10 @@ namespace StackFix.Items.Impl
             // scaling here.
             var description =
                 $"The next source of damage is {Healing("reduced")}" +
-                $" by {Healing(string.Format("{0:0.##}%", drBase))}{Stack(drStack, drStackType, "+{0:0.##}%", baseOnly: VANILLA_DAMAGE_REDUCTION_BASE)}" +
+                $" by {Healing(string.Format("{0:0.##}%", drBase))}{Stack(drStack, drStackType, "+{0:0.##}%", hideThreshold: VANILLA_DAMAGE_REDUCTION_BASE)}" +
                 $" and {Healing("spread")} into {Utility($"{dsBase}{Stack(dsStack, "{0:+0.##;-0.##}", VANILLA_DAMAGE_REDUCTION_BASE)} hits")}." +
                 $" All echoed damage is {Utility("non-lethal")} except for the final hit." +
-                $" Recharges every {Utility(string.Format("{0:0.#}s", cBase))}{Stack(cStack, cStackType, "{0:-0.##;-0.##}%", baseOnly: VANILLA_DAMAGE_REDUCTION_BASE)}.";
+                $" Recharges every {Utility(string.Format("{0:0.#}s", cBase))}{Stack(cStack, cStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_REDUCTION_BASE)}.";
 
             var descriptionOverlays = new List<LanguageAPI.LanguageOverlay>(){
                 LanguageAPI.AddOverlay(ItemDef.descriptionToken, description)
@@ -197,9 +197,8 @@ namespace StackFix.Items.Impl
             {
                 // Only one overlay exists at this point, and the list is rebuilt with room for it
                 // plus the quality overlays.
-                descriptionOverlays = new()
+                descriptionOverlays = new(1 + descriptionOverlays.Count)
                 {
-                    Capacity = 1 + descriptionOverlays.Count,
                     descriptionOverlays[0],
                 };
                 
