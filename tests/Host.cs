@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using ConfigEntryExt;
 using ItemQualities;
 using LookingGlass.ItemStatsNameSpace;
@@ -43,14 +44,15 @@ internal static class Host
     {
     }
 
-    public static T Fix<T>() where T : IItemFix => ItemFixManager.ItemFixes.OfType<T>().Single();
+    public static T Fix<T>() where T : ItemFix => ItemFixManager.ItemFixes.OfType<T>().Single();
 
     /// <summary>Gives the setting a value until the returned scope is disposed.</summary>
     public static IDisposable Set<T>(ConfigEntryExt<T> setting, T value) where T : IComparable
     {
-        T old = setting.ConfigEntry.Value;
-        setting.ConfigEntry.Value = value;
-        return new Scope(() => setting.ConfigEntry.Value = old);
+        ConfigEntry<T> entry = setting.ConfigEntry!;
+        T old = entry.Value;
+        entry.Value = value;
+        return new Scope(() => entry.Value = old);
     }
 
     public static string Description(ItemDef itemDef) => Language.english.GetLocalizedStringByToken(itemDef.descriptionToken);
@@ -108,7 +110,7 @@ internal static class Host
         return output;
     }
 
-    private sealed class Scope(Action end) : IDisposable
+    internal sealed class Scope(Action end) : IDisposable
     {
         public void Dispose() => end();
     }

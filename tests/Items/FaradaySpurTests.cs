@@ -45,4 +45,63 @@ public class FaradaySpurTests
             Assert.Null(Stats(Spur, 3));
         }
     }
+
+    [Fact]
+    public void Category_swaps_the_tag_and_moves_the_item_between_chest_tables()
+    {
+        static bool InTable(string name) => PickupDropTable.instances.Single(t => t.name == name).items.Contains(Spur);
+
+        // Default Utility: tagged and dropped as a utility item.
+        Assert.Equal([ItemTag.Utility], Spur.tags);
+        Assert.True(InTable("dtChestUtility"));
+        Assert.False(InTable("dtChestDamage"));
+
+        using (Set(ModSettings.FaradaySpurSelectedCategory, ModSettings.FaradaySpurCategory.Damage))
+        {
+            Assert.Equal([ItemTag.Damage], Spur.tags);
+            Assert.True(InTable("dtChestDamage"));
+            Assert.False(InTable("dtChestUtility"));
+        }
+
+        using (Set(ModSettings.FaradaySpurFixEnabled, false))
+        {
+            // Vanilla Damage whatever the setting.
+            Assert.Equal([ItemTag.Damage], Spur.tags);
+            Assert.True(InTable("dtChestDamage"));
+            Assert.False(InTable("dtChestUtility"));
+        }
+
+        Assert.Equal([ItemTag.Utility], Spur.tags);
+        Assert.True(InTable("dtChestUtility"));
+    }
+
+    [Fact]
+    public void Discharge_radius_grows_from_the_written_start_size_and_is_vanilla_when_off()
+    {
+        // Radius = start + charge / 100 × (19.8 + stackDistance × stack).
+        // Defaults: start 32.3 − 32.3 + 7.5 + 5 = 12.5; full charge, 2 stacks: 12.5 + 19.8 + 15 = 47.3.
+        Assert.Equal(12.5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+        Assert.Equal(47.3f, Charged(2).GetRadius(), 4);
+
+        using (Set(ModSettings.FaradaySpurDistanceBase, 40f))
+        using (Set(ModSettings.FaradaySpurDistanceStack, 5f))
+        {
+            // Start 40 − 32.3 + 7.5 + 5 = 20.2; full charge, 2 stacks: 20.2 + 19.8 + 10 = 50.
+            JumpDamageStrikeBodyBehavior two = Charged(2);
+            Assert.Equal(50f, two.GetRadius(), 4);
+            two.charge = 0f;
+            Assert.Equal(20.2f, two.GetRadius(), 4);
+
+            using (Set(ModSettings.FaradaySpurFixEnabled, false))
+            {
+                // Vanilla start 5; full charge, 2 stacks: 5 + 19.8 + 15 = 39.8.
+                Assert.Equal(5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+                Assert.Equal(39.8f, Charged(2).GetRadius(), 4);
+            }
+
+            Assert.Equal(20.2f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+        }
+
+        Assert.Equal(12.5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+    }
 }

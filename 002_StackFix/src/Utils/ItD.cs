@@ -49,9 +49,6 @@ static class ItD
 
     public static string Stack<TEnum>(float value, ItemStacking.Type type, string format, TEnum vanillaType, float hideThreshold = 0.1f) where TEnum : struct, Enum =>
         Stack(value, type, format, (ItemStacking.Type?)ItemStacking.FromEnum(vanillaType), hideThreshold);
-
-    public static string Stack<TEnum>(float value, ItemStacking.Type type, TEnum vanillaType, float hideThreshold = 0.1f) where TEnum : struct, Enum =>
-        Stack(value, type, "{0:+0;-0}", vanillaType, hideThreshold);
     public static string Mono(string desc) => $"<style=cMono>{desc}</style>";
     public static string Death(string desc) => $"<style=cDeath>{desc}</style>";
     public static string Danger(string desc) => $"<style=cDeath>{desc}</style>";

@@ -131,7 +131,7 @@ namespace StackFix.Items.Impl
             string description = (
                 $"Gain {ItD.Damage("Lt.Droneboy")}. While in combat, your drones drop sticks of dynamite " +
                 $"that detonate for {ItD.Damage($"{damageBase}% damage{ItD.Stack(damageStack, "+{0:0.#}%", 0.1f)}")}, stunning enemies. " +
-                $"Recharges after {ItD.Utility(cooldownBase)} seconds{ItD.Stack(cooldownStack, cooldownStackType, hideThreshold: 0.1f)}."
+                $"Recharges after {ItD.Utility(cooldownBase)} seconds{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: 0.1f)}."
             );
 
             var retVal = LanguageAPI.AddOverlay(

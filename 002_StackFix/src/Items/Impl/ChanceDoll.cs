@@ -86,7 +86,7 @@ namespace StackFix.Items.Impl
 			ModSettings.ChanceDollChanceStacking rawChanceStackType = this.chanceStackType.Value;
 			ItemStacking.Type chanceStackType = ItemStacking.FromEnum(rawChanceStackType);
 
-			string text =  $"On Shrine of Chance success, {ItD.Utility($"{ItD.V<float>(chanceBase)}%")}{ItD.Stack<ModSettings.ChanceDollChanceStacking>(chanceStack, chanceStackType, VANILLA_CHANCE_STACK_TYPE, 0.1f)} chance to get higher rarity items.";
+			string text =  $"On Shrine of Chance success, {ItD.Utility($"{ItD.V<float>(chanceBase)}%")}{ItD.Stack<ModSettings.ChanceDollChanceStacking>(chanceStack, chanceStackType, "+{0:0.##}%", VANILLA_CHANCE_STACK_TYPE, 0.1f)} chance to get higher rarity items.";
 
 			LanguageAPI.LanguageOverlay baseOverlay = LanguageAPI.AddOverlay(ItemDef.descriptionToken, text);
 
