@@ -18,16 +18,7 @@ public class PluginTests
     public PluginTests() => Start();
 
     /// <summary>Enemies that a body holding the item can infect at once.</summary>
-    internal static int Infected(int stacks)
-    {
-        var suffering = CharacterBody.Spawn(DLC3Content.Items.SharedSuffering, stacks).GetComponent<SharedSufferingItemBehaviour>();
-        for (int i = 0; i < 20; i++)
-        {
-            suffering.TryAdd(CharacterBody.Spawn());
-        }
-
-        return suffering.infected.Count;
-    }
+    internal static int Infected(int stacks) => Items.NetworkedSufferingTests.Infecting(stacks).infected.Count;
 
     [Fact]
     public void The_plugin_binds_every_setting_and_reads_values_edited_in_its_file_back_clamped()

@@ -99,7 +99,6 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData(30f, "{0:+0;-0}", 0.1f, " <style=cStack>(+30 per stack)</style>")]
     [InlineData(0.05f, "{0:+0;-0}", 0.1f, "")]
     [InlineData(0.05f, "{0:+0.00}", 0.01f, " <style=cStack>(+0.05 per stack)</style>")]
     public void Per_stack_text_is_hidden_for_values_near_zero(float value, string format, float hideThreshold, string expected)

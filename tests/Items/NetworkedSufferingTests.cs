@@ -15,7 +15,7 @@ public class NetworkedSufferingTests
     public NetworkedSufferingTests() => Start();
 
     /// <summary>The holder's item behaviour after it tried to infect ten enemies.</summary>
-    private static SharedSufferingItemBehaviour Infecting(int stacks)
+    internal static SharedSufferingItemBehaviour Infecting(int stacks)
     {
         var virus = CharacterBody.Spawn(Suffering, stacks).GetComponent<SharedSufferingItemBehaviour>();
         for (int i = 0; i < 10; i++)
