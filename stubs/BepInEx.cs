@@ -97,15 +97,6 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel
-    {
-        Error,
-        Warning,
-        Message,
-        Info,
-        Debug,
-    }
-
     /// <summary>Writes each line to the console as "[Level:Source] text".</summary>
     public class ManualLogSource
     {
@@ -116,13 +107,10 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        public void LogError(object data) => Log("Error", data);
+        public void LogWarning(object data) => Log("Warning", data);
 
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }
 }
 
@@ -147,16 +135,14 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     /// <summary>A rule limiting the values of a setting; the config file lists it above the setting.</summary>
@@ -258,7 +244,7 @@ namespace BepInEx.Configuration
         protected T ClampValue<T>(T value) =>
             Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        protected void OnSettingChanged() => ConfigFile.OnSettingChanged();
 
         internal void WriteDescription(StringBuilder text)
         {
@@ -309,7 +295,7 @@ namespace BepInEx.Configuration
 
                 typedValue = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                OnSettingChanged();
             }
         }
 
@@ -348,7 +334,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigEntryBase> Entries => entries.Values;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -440,17 +425,13 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedSetting)
+        internal void OnSettingChanged()
         {
             if (SaveOnConfigSet)
             {
                 Save();
             }
-
-            SettingChanged?.Invoke(sender, EventArgs.Empty);
         }
-
-        public event EventHandler SettingChanged;
 
         internal static string Write(object value) => value switch
         {

@@ -136,12 +136,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; }
-
-        internal byte[] pixels;
     }
 
     public static class ImageConversion
@@ -161,7 +156,6 @@ namespace UnityEngine
 
             tex.width = image.Width;
             tex.height = image.Height;
-            tex.pixels = markNonReadable ? null : image.Data;
             return true;
         }
     }
@@ -197,12 +191,10 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 
@@ -219,7 +211,5 @@ namespace UnityEngine
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 
         public static float Max(float a, float b) => a > b ? a : b;
-
-        public static float Min(float a, float b) => a < b ? a : b;
     }
 }
