@@ -822,7 +822,7 @@ namespace RoR2.Items
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetRadius()
         {
-            return auraRadiusStartSize + charge / 100f * (19.8f + 7.5f * stack);
+            return auraRadiusStartSize + charge / 100f * (27.3f + 7.5f * (stack - 1));
         }
     }
 

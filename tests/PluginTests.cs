@@ -234,7 +234,7 @@ public class PluginTests
         string output = RunExample(Directory.CreateTempSubdirectory("stackfix").FullName, "--without", "riskofoptions,lookingglass,itemqualities");
 
         Assert.DoesNotContain("Error", output);
-        Assert.Contains("Faraday Spur x3: +130% movement speed", output);
+        Assert.Contains("Faraday Spur x3: +130% movement speed and +160% jump height at full charge, discharge 360% damage in 47.3m; drops from dtChestUtility", output);
         Assert.DoesNotContain("Risk of Options menu", output);
 
         int count = RiskOfOptions.ModSettingsManager.Options.Count;

@@ -73,35 +73,47 @@ public class FaradaySpurTests
 
         Assert.Equal([ItemTag.Utility], Spur.tags);
         Assert.True(InTable("dtChestUtility"));
+
+        using (Set(ModSettings.Enabled, false))
+        {
+            // Enable Mod off during the run: the vanilla Damage tag and table again.
+            Assert.Equal([ItemTag.Damage], Spur.tags);
+            Assert.True(InTable("dtChestDamage"));
+            Assert.False(InTable("dtChestUtility"));
+        }
+
+        Assert.True(InTable("dtChestUtility"));
     }
 
     [Fact]
     public void Discharge_radius_grows_from_the_written_start_size_and_is_vanilla_when_off()
     {
-        // Radius = start + charge / 100 × (19.8 + stackDistance × stack).
-        // Defaults: start 32.3 − 32.3 + 7.5 + 5 = 12.5; full charge, 2 stacks: 12.5 + 19.8 + 15 = 47.3.
-        Assert.Equal(12.5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
-        Assert.Equal(47.3f, Charged(2).GetRadius(), 4);
+        // Radius = start + charge / 100 × (27.3 + stackDistance × (stack − 1)), start = base − 32.3 + 5.
+        // Defaults: start 5; full charge 32.3 at one spur, 47.3 at three.
+        Assert.Equal(5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+        Assert.Equal(32.3f, Charged(1).GetRadius(), 4);
+        Assert.Equal(47.3f, Charged(3).GetRadius(), 4);
 
         using (Set(ModSettings.FaradaySpurDistanceBase, 40f))
         using (Set(ModSettings.FaradaySpurDistanceStack, 5f))
         {
-            // Start 40 − 32.3 + 7.5 + 5 = 20.2; full charge, 2 stacks: 20.2 + 19.8 + 10 = 50.
-            JumpDamageStrikeBodyBehavior two = Charged(2);
-            Assert.Equal(50f, two.GetRadius(), 4);
-            two.charge = 0f;
-            Assert.Equal(20.2f, two.GetRadius(), 4);
+            // Start 12.7; full charge 40 at one spur, 50 at three.
+            Assert.Equal(40f, Charged(1).GetRadius(), 4);
+            JumpDamageStrikeBodyBehavior three = Charged(3);
+            Assert.Equal(50f, three.GetRadius(), 4);
+            three.charge = 0f;
+            Assert.Equal(12.7f, three.GetRadius(), 4);
 
             using (Set(ModSettings.FaradaySpurFixEnabled, false))
             {
-                // Vanilla start 5; full charge, 2 stacks: 5 + 19.8 + 15 = 39.8.
+                // Vanilla start 5; full charge, three spurs: 5 + 27.3 + 15 = 47.3.
                 Assert.Equal(5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
-                Assert.Equal(39.8f, Charged(2).GetRadius(), 4);
+                Assert.Equal(47.3f, Charged(3).GetRadius(), 4);
             }
 
-            Assert.Equal(20.2f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+            Assert.Equal(12.7f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
         }
 
-        Assert.Equal(12.5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
+        Assert.Equal(5f, JumpDamageStrikeBodyBehavior.auraRadiusStartSize, 4);
     }
 }

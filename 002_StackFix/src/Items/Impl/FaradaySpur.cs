@@ -64,7 +64,8 @@ namespace StackFix.Items.Impl
         public FaradaySpur()
         {
             // The lambda reads category when it runs, after RegisterSettings has assigned it.
-            // FixEnabled is watched too so switching the fix off restores the vanilla Damage tag.
+            // Either switch turning the fix off unapplies it, and the undo puts the vanilla Damage
+            // tag back.
             AddExtraFix(() =>
             {
                 FixEnabled.SettingChanged += OnItemCategoryChanged;
@@ -74,6 +75,7 @@ namespace StackFix.Items.Impl
             {
                 category.SettingChanged -= OnItemCategoryChanged;
                 FixEnabled.SettingChanged -= OnItemCategoryChanged;
+                ApplyItemCategory();
             });
         }
 
@@ -90,8 +92,8 @@ namespace StackFix.Items.Impl
             ModSettings.FaradaySpurCategory[] values = EnumUtils.GetEnumValues<ModSettings.FaradaySpurCategory>();
             IEnumerable<ItemTag> itemTags = values.Select(toItemTag);
 
-            // FixEnabled false: use vanilla category
-            ItemTag newTag = FixEnabled.Value ? toItemTag(category.Value) : VANILLA_CATEGORY;
+            // Fix off by either switch: use vanilla category
+            ItemTag newTag = Enabled ? toItemTag(category.Value) : VANILLA_CATEGORY;
 
             // The array is changed in place on the shared ItemDef, so there is no copy to write
             // back.
@@ -446,8 +448,8 @@ namespace StackFix.Items.Impl
 
         /// <summary>
         /// Writes a static field that every holder of the item reads, which is why the disabled
-        /// path puts the vanilla 5 back. Worked number: a base distance of 40 gives 40 - 32.3 + 7.5
-        /// + 5 = 20.2. GetRadius's stack constant is patched separately.
+        /// path puts the vanilla 5 back. Worked number: a base distance of 40 gives 40 - 32.3 + 5 =
+        /// 12.7. GetRadius's stack constant is patched separately.
         /// </summary>
         private void ApplyBaseDistance()
         {
@@ -457,8 +459,8 @@ namespace StackFix.Items.Impl
                 return;
             }
 
-            // base value subtract vanilla max base, add vanilla stack (7.5) and vanilla start size
-            RoR2.Items.JumpDamageStrikeBodyBehavior.auraRadiusStartSize = distanceBase.Value - VANILLA_MAX_CHARGE_DISCHARGE_DISTANCE_BASE + VANILLA_MAX_CHARGE_DISCHARGE_DISTANCE_STACK + VANILLA_AURA_RADIUS_START_SIZE;
+            // base value subtract vanilla max base, add vanilla start size
+            RoR2.Items.JumpDamageStrikeBodyBehavior.auraRadiusStartSize = distanceBase.Value - VANILLA_MAX_CHARGE_DISCHARGE_DISTANCE_BASE + VANILLA_AURA_RADIUS_START_SIZE;
         }
 
         private void UnapplyBaseDistance()
