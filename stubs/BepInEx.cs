@@ -333,7 +333,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -352,11 +351,7 @@ namespace BepInEx.Configuration
                 orphanedEntries.Remove(definition);
             }
 
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
-
+            Save();
             return entry;
         }
 
@@ -425,13 +420,7 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged()
-        {
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
-        }
+        internal void OnSettingChanged() => Save();
 
         internal static string Write(object value) => value switch
         {

@@ -353,7 +353,7 @@ namespace MonoMod.RuntimeDetour
     /// The manipulators in force on each method, in the order they were added. On every change the method's
     /// body is read afresh from its assembly file, all its manipulators run on it in order, and the result
     /// replaces the running body; with none left the original runs again. The method must not be inlined into
-    /// its callers. Try/catch/finally/fault blocks are carried over, one handler a try; filters are not.
+    /// its callers, and its body must hold no exception blocks.
     /// </summary>
     internal static class ILHooks
     {
@@ -475,38 +475,8 @@ namespace MonoMod.RuntimeDetour
                 code[starts[target.Key]].labels.Add(target.Value);
             }
 
-            // Nested blocks are listed innermost first: the outer one opens first and closes last.
-            for (int i = body.ExceptionHandlers.Count - 1; i >= 0; i--)
-            {
-                ExceptionHandler handler = body.ExceptionHandlers[i];
-                code[starts[handler.TryStart]].blocks.Add(new ExceptionBlock(ExceptionBlockType.BeginExceptionBlock));
-                code[starts[handler.HandlerStart]].blocks.Add(HandlerBlock(handler, operands));
-            }
-
-            foreach (ExceptionHandler handler in body.ExceptionHandlers)
-            {
-                int end = handler.HandlerEnd == null ? code.Count : starts[handler.HandlerEnd];
-                code[end - 1].blocks.Add(new ExceptionBlock(ExceptionBlockType.EndExceptionBlock));
-            }
-
             return code;
         }
-
-        private static ExceptionBlock HandlerBlock(ExceptionHandler handler, OperandResolver operands)
-        {
-            switch (handler.HandlerType)
-            {
-                case ExceptionHandlerType.Catch:
-                    return new ExceptionBlock(ExceptionBlockType.BeginCatchBlock, operands.ResolveType(handler.CatchType));
-                case ExceptionHandlerType.Finally:
-                    return new ExceptionBlock(ExceptionBlockType.BeginFinallyBlock);
-                case ExceptionHandlerType.Fault:
-                    return new ExceptionBlock(ExceptionBlockType.BeginFaultBlock);
-                default:
-                    throw new NotSupportedException("Exception filters are not carried over.");
-            }
-        }
-
 
         private static Dictionary<short, Emit.OpCode> ReflectionOpCodes()
         {
@@ -525,8 +495,6 @@ namespace MonoMod.RuntimeDetour
         private class OperandResolver
         {
             private readonly Module module;
-            private readonly Type[] typeArguments;
-            private readonly Type[] methodArguments;
             private readonly Emit.ILGenerator generator;
             private readonly MethodBody body;
             private readonly Dictionary<VariableDefinition, Emit.LocalBuilder> locals =
@@ -535,8 +503,6 @@ namespace MonoMod.RuntimeDetour
             internal OperandResolver(MethodBase original, Emit.ILGenerator generator, MethodBody body)
             {
                 module = original.Module;
-                typeArguments = original.DeclaringType.IsGenericType ? original.DeclaringType.GetGenericArguments() : null;
-                methodArguments = original.IsGenericMethod ? original.GetGenericArguments() : null;
                 this.generator = generator;
                 this.body = body;
                 foreach (VariableDefinition variable in body.Variables)
@@ -556,20 +522,16 @@ namespace MonoMod.RuntimeDetour
                 {
                     case Instruction target:
                         return Label(target);
-                    case Instruction[] targets:
-                        return Array.ConvertAll(targets, Label);
                     case VariableDefinition variable:
                         return locals[variable];
                     case ParameterDefinition parameter:
                         return (short)(parameter == body.ThisParameter ? 0 : parameter.Index + (body.Method.HasThis ? 1 : 0));
                     case FieldReference field:
-                        return module.ResolveField(field.MetadataToken.ToInt32(), typeArguments, methodArguments);
+                        return module.ResolveField(field.MetadataToken.ToInt32());
                     case MethodReference method:
-                        return module.ResolveMethod(method.MetadataToken.ToInt32(), typeArguments, methodArguments);
+                        return module.ResolveMethod(method.MetadataToken.ToInt32());
                     case TypeReference type:
                         return ResolveType(type);
-                    case CallSite:
-                        throw new NotSupportedException("calli is not carried over.");
                     default:
                         return operand;
                 }
@@ -582,23 +544,12 @@ namespace MonoMod.RuntimeDetour
                     case GenericInstanceType generic:
                         return ResolveType(generic.ElementType).MakeGenericType(generic.GenericArguments.Select(ResolveType).ToArray());
                     case ArrayType array:
-                        return array.IsVector ? ResolveType(array.ElementType).MakeArrayType() : ResolveType(array.ElementType).MakeArrayType(array.Rank);
-                    case ByReferenceType byReference:
-                        return ResolveType(byReference.ElementType).MakeByRefType();
-                    case PointerType pointer:
-                        return ResolveType(pointer.ElementType).MakePointerType();
-                    case TypeSpecification specification:
-                        // pinned and modified types: the modifiers do not matter to a local or an operand.
-                        return ResolveType(specification.ElementType);
-                    case GenericParameter parameter:
-                        return parameter.Type == GenericParameterType.Method
-                            ? methodArguments[parameter.Position]
-                            : typeArguments[parameter.Position];
+                        return ResolveType(array.ElementType).MakeArrayType();
                 }
 
                 // Types written in signatures as element types (int, string, object...) may carry no token.
                 return type.MetadataToken.RID != 0
-                    ? module.ResolveType(type.MetadataToken.ToInt32(), typeArguments, methodArguments)
+                    ? module.ResolveType(type.MetadataToken.ToInt32())
                     : typeof(object).Assembly.GetType(type.FullName, throwOnError: true);
             }
 

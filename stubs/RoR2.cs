@@ -127,14 +127,7 @@ namespace RoR2
     {
         private readonly Dictionary<string, string> strings = new Dictionary<string, string>();
 
-        private Language(string name)
-        {
-            this.name = name;
-        }
-
-        public static Language english { get; } = new Language("en");
-
-        public string name { get; }
+        public static Language english { get; } = new Language();
 
         public string GetLocalizedStringByToken(string token)
         {

@@ -20,9 +20,9 @@ static class ItemStacking
         EnumUtils.EnumToEnum<TEnum, Type>(value);
 
     /// <summary>
-    /// The first stack gets only the initial value; each later stack adds perStack. For example,
-    /// initial 3, perStack 2 and 4 stacks give 3 + 2*3 = 9. With zero stacks the result is initial
-    /// - perStack.
+    /// The first stack gets only damageBase; each later stack adds damageStack. For example,
+    /// damageBase 3, damageStack 2 and 4 stacks give 3 + 2*3 = 9. With zero stacks the result is
+    /// damageBase - damageStack.
     /// </summary>
     public static int Linear(int damageBase, int damageStack, int stackCount) =>
         damageBase + damageStack * (stackCount - 1);
@@ -51,8 +51,8 @@ static class ItemStacking
         100f * Hyperbolic(initial * 0.01f, perStack * 0.01f, stacks);
 
     /// <summary>
-    /// Like Linear, the first stack gets only the initial value, here the fraction kept 1 - initial;
-    /// each later stack divides it further. For example, 0 with 0.1 per stack and 3 stacks gives
+    /// Like Linear, the first stack gets only the fraction kept, 1 - damageBase; each later stack
+    /// divides it further by damageStack. For example, 0 with 0.1 per stack and 3 stacks gives
     /// 1/1.2 ≈ 0.833.
     /// </summary>
     public static float Reciprocal(float damageBase, float damageStack, int stackCount) =>
