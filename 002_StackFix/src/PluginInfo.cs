@@ -1,6 +1,7 @@
 namespace StackFix
 {
     /// <summary>
+    /// Plugin identity constants.
     /// Keep PLUGIN_GUID stable, because chainloader lookups go by this string.
     /// </summary>
     public static class PluginInfo

@@ -224,6 +224,7 @@ namespace StackFix.Compat
                     min = min,
                     max = max,
                     restartRequired = config?.RestartRequired ?? false,
+                    description = entry.Description,
                     FormatString = config?.Prefix + (config?.FormatString ?? "{0:0.##}") + config?.Suffix
                 };
 

@@ -61,7 +61,7 @@ namespace StackFix.Items {
 
       LanguageAPI.AddOverlay("ITEM_SHAREDSUFFERING_DESC",
         $"Infect up to {$"{spreadBase}{spreadStack.Stack("{0:+0;-0}")}".Utility()} enemies with a computer virus that duplicates " +
-        $"{$"{damageBase}%{damageStack.Stack("+{0:0}%")} of all damage taken".Damage()} and sends it to a global damage pool. " +
+        $"{$"{damageBase}%{damageStack.Stack("+{0:0.##}%")} of all damage taken".Damage()} and sends it to a global damage pool. " +
         "Every 3 seconds, ALL infected enemies suffer " + "100% pooled damage".Damage() + ".");
     }
 

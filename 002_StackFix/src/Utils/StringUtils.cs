@@ -7,8 +7,8 @@ namespace StackFix.Utils
 		public static string ToCapital(this string str)
 		{
 
-			// "hELLO" becomes "Hello". An empty string throws from Substring.
-			return str.Substring(0, 1).ToUpper() + str.Substring(1).ToLower();
+			// "hELLO" becomes "Hello". An empty string stays empty.
+			return str.Length == 0 ? str : str.Substring(0, 1).ToUpper() + str.Substring(1).ToLower();
 		}
 	}
 }

@@ -210,7 +210,7 @@ namespace StackFix.Items.Impl
             LanguageAPI.LanguageOverlay overlay = LanguageAPI.AddOverlay(ItemDef.descriptionToken,
                 $"Moving around builds up {ItD.Utility("charge")}, granting up to " +
                 $"{ItD.Utility($"+{ItD.V(moveSpeedBase, "{0:0.##}")}%{ItD.Stack(moveSpeedStack, "+{0:0.##}%", 0.1f)} movement speed")} and " +
-                $"{ItD.Utility($"+{ItD.V(jumpHeightBase, "{0:0.##}")}%{ItD.Stack(jumpHeightStack, "+{0:0}%", 0.1f)} jump height")} at 100%. " +
+                $"{ItD.Utility($"+{ItD.V(jumpHeightBase, "{0:0.##}")}%{ItD.Stack(jumpHeightStack, "+{0:0.##}%", 0.1f)} jump height")} at 100%. " +
                 $"At {ItD.V(threshold, "{0:0.##}")}%{ItD.Stack(thresholdStack, "{0:+0.##;-0.##}%", 0.1f)} charge or higher, jumping triggers an " +
                 $"{ItD.Damage("explosive discharge")} for {ItD.Damage($"{ItD.V(damageBase, "{0:0.##}")}%{ItD.Stack(damageStack, "+{0:0.##}%", 0.1f)} damage")} in a " +
                 $"{ItD.Damage($"{ItD.V(damageRadius, "{0:0.##}")}m")} to {ItD.Damage($"{ItD.V(distanceBase, "{0:0.##}")}m{ItD.Stack(distanceStack, "+{0:0.#}m", 0.1f)}")} area."

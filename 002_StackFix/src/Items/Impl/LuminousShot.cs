@@ -602,7 +602,7 @@ namespace StackFix.Items.Impl
                     break;
             }
 
-            return 1f - cooldownReductionFactor;
+            return 1f - Mathf.Max(0.1f, cooldownReductionFactor);
         }
     }
 }

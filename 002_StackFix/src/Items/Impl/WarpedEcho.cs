@@ -118,14 +118,14 @@ namespace StackFix.Items.Impl
             // disagree with the game.
             float DR_StackFunc(int itemCount)
             {
-                return DR_StackType() switch
+                return Mathf.Clamp01(DR_StackType() switch
                 {
                     WarpedEchoDamageReductionStacking.Linear => Linear(DR_Base(), DR_Stack(), itemCount),
                     WarpedEchoDamageReductionStacking.Hyperbolic => Hyperbolic(DR_Base(), DR_Stack(), itemCount),
                     // Adjust things so that damage reduction values scale in a way that's more indicative of the exponential modifier
                     WarpedEchoDamageReductionStacking.Exponential => 1f - Exponential(1f - DR_Base(), 1f - DR_Stack(), itemCount),
                     _ => DR_Base(),
-                };
+                });
             }
             #endregion
 
@@ -157,7 +157,7 @@ namespace StackFix.Items.Impl
                     _ => 1f
                 };
 
-                return C_Base() * cooldownMultiplier;
+                return MathF.Max(VANILLA_DAMAGE_REDUCTION_BASE, C_Base() * cooldownMultiplier);
             }
             #endregion
         }
