@@ -20,15 +20,15 @@ static class ItemStacking
         EnumUtils.EnumToEnum<TEnum, Type>(value);
 
     /// <summary>
-    /// The first stack gets only damageBase; each later stack adds damageStack. For example,
-    /// damageBase 3, damageStack 2 and 4 stacks give 3 + 2*3 = 9. With zero stacks the result is
-    /// damageBase - damageStack.
+    /// The first stack gets only the initial value; each later stack adds perStack. For example,
+    /// initial 3, perStack 2 and 4 stacks give 3 + 2*3 = 9. With zero stacks the result is initial
+    /// - perStack.
     /// </summary>
-    public static int Linear(int damageBase, int damageStack, int stackCount) =>
-        damageBase + damageStack * (stackCount - 1);
+    public static int Linear(int initial, int perStack, int stacks) =>
+        initial + perStack * (stacks - 1);
 
-    public static float Linear(float damageBase, float damageStack, int stackCount) =>
-        damageBase + damageStack * (stackCount - 1f);
+    public static float Linear(float initial, float perStack, int stacks) =>
+        initial + perStack * (stacks - 1f);
 
     /// <summary>
     /// This approaches 1 but never reaches it for positive input. For example, 0.1 with 5 stacks
@@ -51,12 +51,12 @@ static class ItemStacking
         100f * Hyperbolic(initial * 0.01f, perStack * 0.01f, stacks);
 
     /// <summary>
-    /// Like Linear, the first stack gets only the fraction kept, 1 - damageBase; each later stack
-    /// divides it further by damageStack. For example, 0 with 0.1 per stack and 3 stacks gives
+    /// Like Linear, the first stack gets only the fraction kept, 1 - initial; each later stack
+    /// divides it further by perStack. For example, 0 with 0.1 per stack and 3 stacks gives
     /// 1/1.2 ≈ 0.833.
     /// </summary>
-    public static float Reciprocal(float damageBase, float damageStack, int stackCount) =>
-        (1 - damageBase) / (1 + damageStack * (stackCount - 1));
+    public static float Reciprocal(float initial, float perStack, int stacks) =>
+        (1 - initial) / (1 + perStack * (stacks - 1));
 
     public static float Exponential(float baseValue, int exponent) =>
         MathF.Pow(baseValue, exponent);

@@ -65,9 +65,9 @@ namespace StackFix.Items.Impl
                 LookingGlassCompat.StatType.Damage,
                 LookingGlassCompat.StatUnits.Percentage,
                 (int itemCount) => ItemStacking.Linear(
-                    damageBase: DamageBase,
-                    damageStack: DamageStack,
-                    stackCount: itemCount
+                    initial: DamageBase,
+                    perStack: DamageStack,
+                    stacks: itemCount
                 )
             ), new(
                 "Cooldown",
@@ -86,17 +86,17 @@ namespace StackFix.Items.Impl
                     {
                         case ModSettings.BoxOfDynamiteCooldownStacking.Linear:
                             cooldownMultiplier = ItemStacking.Linear(
-                                damageBase: 1.0f,
-                                damageStack: -CooldownStack,
-                                stackCount: itemCount
+                                initial: 1.0f,
+                                perStack: -CooldownStack,
+                                stacks: itemCount
                             );
                             break;
 
                         case ModSettings.BoxOfDynamiteCooldownStacking.Reciprocal:
                             cooldownMultiplier = ItemStacking.Reciprocal(
-                                damageBase: 0.0f,
-                                damageStack: CooldownStack,
-                                stackCount: itemCount
+                                initial: 0.0f,
+                                perStack: CooldownStack,
+                                stacks: itemCount
                             );
                             break;
 
@@ -134,7 +134,7 @@ namespace StackFix.Items.Impl
                 $"Recharges after {ItD.Utility(cooldownBase)} seconds{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: 0.1f)}."
             );
 
-            var retVal = LanguageAPI.AddOverlay(
+            var baseOverlay = LanguageAPI.AddOverlay(
                 ItemDef.descriptionToken,
                 description
             );
@@ -142,21 +142,19 @@ namespace StackFix.Items.Impl
             if (ItemQualitiesCompat.Installed)
             {
                 // The plain overlay stays first and the quality overlays follow it.
-                LanguageAPI.LanguageOverlay qualityOverlay = retVal;
-
-                var newRetVal = ItemQualitiesCompat.ApplyQualityDescriptionOverlays(
+                var qualityOverlays = ItemQualitiesCompat.ApplyQualityDescriptionOverlays(
                     ItemDef,
                     description
                 );
 
                 return [
-                    qualityOverlay,
-                    .. newRetVal,
+                    baseOverlay,
+                    .. qualityOverlays,
                 ];
             }
 
             return [
-                retVal,
+                baseOverlay,
             ];
         }
 
@@ -199,7 +197,7 @@ namespace StackFix.Items.Impl
                 return;
             }
 
-            var refCursor = c.Prev;
+            var isEnemyNearbyCall = c.Prev;
 
             if (!c.TryGotoNext(MoveType.After,
                 instr => instr.MatchLdcR4(VANILLA_DAMAGE_BASE)
@@ -209,10 +207,10 @@ namespace StackFix.Items.Impl
                 return;
             }
 
-            var refCursor2 = c.Prev;
+            var baseDamageLoad = c.Prev;
 
             // reset cursor to the position right after IsEnemyNearby
-            c.Goto(refCursor, MoveType.After);
+            c.Goto(isEnemyNearbyCall, MoveType.After);
 
             if (!c.TryGotoNext(MoveType.After,
                 instr => instr.MatchLdcR4(VANILLA_DAMAGE_STACK)
@@ -222,10 +220,10 @@ namespace StackFix.Items.Impl
                 return;
             }
 
-            var refCursor3 = c.Prev;
+            var stackDamageLoad = c.Prev;
 
             // reset cursor to the position right after IsEnemyNearby
-            c.Goto(refCursor, MoveType.After);
+            c.Goto(isEnemyNearbyCall, MoveType.After);
 
             if (!c.TryGotoNext(MoveType.After,
                 instr => instr.MatchLdcR4(VANILLA_COOLDOWN_BASE)
@@ -242,11 +240,11 @@ namespace StackFix.Items.Impl
 
             // Targets are held as instruction references, so emitting at the cooldown site first
             // does not move where the damage delegates land.
-            c.Goto(refCursor2, MoveType.After);
+            c.Goto(baseDamageLoad, MoveType.After);
 
             c.EmitDelegate((float baseDamage) => ModifyBaseDamage(baseDamage));
 
-            c.Goto(refCursor3, MoveType.After);
+            c.Goto(stackDamageLoad, MoveType.After);
 
             c.EmitDelegate((float stackDamage) => ModifyStackDamage(stackDamage));
         }
@@ -290,17 +288,17 @@ namespace StackFix.Items.Impl
             {
                 case ModSettings.BoxOfDynamiteCooldownStacking.Linear:
                     cooldownMultiplier = ItemStacking.Linear(
-                        damageBase: 1.0f,
-                        damageStack: -cooldownStack,
-                        stackCount: itemCount
+                        initial: 1.0f,
+                        perStack: -cooldownStack,
+                        stacks: itemCount
                     );
                     break;
 
                 case ModSettings.BoxOfDynamiteCooldownStacking.Reciprocal:
                     cooldownMultiplier = ItemStacking.Reciprocal(
-                        damageBase: 0.0f,
-                        damageStack: cooldownStack,
-                        stackCount: itemCount
+                        initial: 0.0f,
+                        perStack: cooldownStack,
+                        stacks: itemCount
                     );
                     break;
 

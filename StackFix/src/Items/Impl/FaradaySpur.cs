@@ -87,7 +87,7 @@ namespace StackFix.Items.Impl
         private void ApplyItemCategory()
         {
             // Relies on every FaradaySpurCategory value having an ItemTag counterpart.
-            ItemTag toItemTag(ModSettings.FaradaySpurCategory @do) => EnumUtils.EnumToEnum<ModSettings.FaradaySpurCategory, ItemTag>(@do);
+            ItemTag toItemTag(ModSettings.FaradaySpurCategory value) => EnumUtils.EnumToEnum<ModSettings.FaradaySpurCategory, ItemTag>(value);
 
             ModSettings.FaradaySpurCategory[] values = EnumUtils.GetEnumValues<ModSettings.FaradaySpurCategory>();
             IEnumerable<ItemTag> itemTags = values.Select(toItemTag);
@@ -229,14 +229,12 @@ namespace StackFix.Items.Impl
                 });
 
                 // merge both overlays
-                LanguageAPI.LanguageOverlay myOverlay = overlay;
-                List<LanguageAPI.LanguageOverlay> qualityOverlaysList = qualityOverlays;
                 // This mod's overlay goes first, followed by the quality overlays. Their patterns
                 // match the vanilla wording literally, such as "+160% movement speed", so those
                 // strings must follow any change to the vanilla text.
-                List<LanguageAPI.LanguageOverlay> allOverlays = new List<LanguageAPI.LanguageOverlay>(1 + qualityOverlaysList.Count) { myOverlay };
+                List<LanguageAPI.LanguageOverlay> allOverlays = new List<LanguageAPI.LanguageOverlay>(1 + qualityOverlays.Count) { overlay };
 
-                allOverlays.AddRange(qualityOverlaysList);
+                allOverlays.AddRange(qualityOverlays);
 
                 return allOverlays;
             }

@@ -211,14 +211,14 @@ namespace StackFix.Items.Impl
             // In "{0:+0.##;-0.##}" the second section formats negatives, so charge changes show an
             // explicit sign either way. In "+{0:0.##;0.##}%" the negative section has no sign, so
             // only the magnitude appears after the fixed "+".
-            var lngDescriptionFR =
+            var description =
                 $"Activating {ItD.Utility("Secondary skill")} stores up to {ItD.Utility($"{chargesMaxBase} charges")}{ItD.Stack(chargesMaxStack, "{0:+0.##;-0.##}", 0.1f)}. " +
                 $"Requires {ItD.Utility("3 charges")} for your {ItD.Utility("Primary skill")} to fire lightning strikes, dealing {ItD.Damage($"{damageBase}% TOTAL damage")}{ItD.Stack(damageStack, "+{0:0.##}%", 0.1f)} each. " +
                     $"{ItD.Utility($"Reduces Secondary skill cooldown by {cooldownReductionBase}%")}{ItD.Stack(cooldownReductionStack, cooldownReductionStackingType, "+{0:0.##;0.##}%", null, 0.1f)}.";
 
             LanguageAPI.LanguageOverlay lngOverlay = LanguageAPI.AddOverlay(
                 ItemDef.descriptionToken,
-                lngDescriptionFR
+                description
             );
 
             // The quality overlays are built from the same description text, so they reflect the
@@ -226,7 +226,7 @@ namespace StackFix.Items.Impl
             if (ItemQualitiesCompat.Installed)
             {
                 List<LanguageAPI.LanguageOverlay> qualityOverlays =
-                    ItemQualitiesCompat.ApplyQualityDescriptionOverlays(ItemDef, lngDescriptionFR);
+                    ItemQualitiesCompat.ApplyQualityDescriptionOverlays(ItemDef, description);
                 // Prepend it to the list since the quality overlays come after.
                 List<LanguageAPI.LanguageOverlay> lngOverlays =
                     new(1 + qualityOverlays.Count)
@@ -522,9 +522,8 @@ namespace StackFix.Items.Impl
 
             // The factor is clamped at 0.1, so the cooldown is never cut by more than 90%. For
             // example, a linear total of 1.2 gives 1 - 1.2 = -0.2, which becomes 0.1.
-            float finalFactor = cooldownReductionFactor;
             // Do not go below (0.1 * baseSkillCD)
-            return Mathf.Max(0.1f, finalFactor);
+            return Mathf.Max(0.1f, cooldownReductionFactor);
         }
 
         private int GetChargesMaxBase()
