@@ -58,7 +58,7 @@ namespace StackFix.Items.Impl
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinAirLaunchesStack);
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageBase,          new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Suffix: "%", Step: 0.01f));
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinDamageStack,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "+", Suffix: "%", Step: 0.01f));
-			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownBase,        new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Step: VANILLA_DAMAGE_BASE));
+			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownBase,        new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Step: 0.1f));
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownStack,       new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Prefix: "+", Suffix: "%", Step: 0.01f));
 			RiskOfOptionsCompat.AddChoiceOption(ModSettings.BreachingFinCooldownStackType);
 			RiskOfOptionsCompat.AddSliderOption(ModSettings.BreachingFinCooldownCap,         new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.##}", Suffix: "s", Step: 0.01f));
@@ -133,9 +133,9 @@ namespace StackFix.Items.Impl
 			LanguageAPI.LanguageOverlay baseOverlay =
 				LanguageAPI.AddOverlay(ItemDef.descriptionToken,
 					$"Grounded enemies hit with any {ItD.Utility("skill")} are {ItD.Utility("launched")} and {ItD.Utility("stunned")}. " +
-					$"Enemies hit while airborne are {ItD.Utility("launched")} again up to {ItD.Utility($"{baseLaunches} times")}{ItD.Stack(stackLaunches, "{0:+0.##;-0.##}", VANILLA_DAMAGE_BASE)}. " +
-					$"Launched enemies take increased damage by {ItD.Damage($"{baseDamage}%")}{ItD.Stack(stackDamage, "+{0:0.##}%", VANILLA_DAMAGE_BASE)} from all sources per launch. " +
-					$"Recharges after {ItD.Utility($"{cooldownBase}s")}{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_BASE)}.");
+					$"Enemies hit while airborne are {ItD.Utility("launched")} again up to {ItD.Utility($"{baseLaunches} times")}{ItD.Stack(stackLaunches, "{0:+0.##;-0.##}", 0.1f)}. " +
+					$"Launched enemies take increased damage by {ItD.Damage($"{baseDamage}%")}{ItD.Stack(stackDamage, "+{0:0.##}%", 0.1f)} from all sources per launch. " +
+					$"Recharges after {ItD.Utility($"{cooldownBase}s")}{ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: 0.1f)}.");
 
 			// Quality descriptions are patched by search patterns keyed to the vanilla wording ("2
 			// times (+1 per stack)", the damage percent and "15s"). If that wording changes, the
@@ -144,12 +144,12 @@ namespace StackFix.Items.Impl
 			{
 				List<LanguageAPI.LanguageOverlay> qualityOverlays = ItemQualitiesCompat.ApplyQualityDescriptionOverlays(ItemDef,
 					new ReplacementPattern(
-						searchPattern: $"{ItD.Utility("2 times")} {ItD.Stack($"(+1 per stack)")}",
+						searchPattern: $"{ItD.Utility("2 times")} {ItD.Stack("(+1 per stack)")}",
 						formatString: "{0}{1}",
 						arguments:
 						[
 							ItD.Utility($"{ItD.V<int>(baseLaunches)} times"),
-							ItD.Stack(stackLaunches, "{0:+0.##;-0.##}", VANILLA_DAMAGE_BASE)
+							ItD.Stack(stackLaunches, "{0:+0.##;-0.##}", 0.1f)
 						]), 
 					new ReplacementPattern(
 						searchPattern: new Regex(@"<style=cIsDamage>(?:\d{1,6})%</style> <style=cStack>\(\+(?:\d{1,6})% per stack\)</style>"),
@@ -157,7 +157,7 @@ namespace StackFix.Items.Impl
 						arguments:
 						[
 							ItD.Damage($"{ItD.V<float>(baseDamage)}%"),
-							ItD.Stack(stackDamage, "+{0:0.##}%", VANILLA_DAMAGE_BASE)
+							ItD.Stack(stackDamage, "+{0:0.##}%", 0.1f)
 						]),
 					new ReplacementPattern(
 						searchPattern: ItD.Utility("15s"),
@@ -165,7 +165,7 @@ namespace StackFix.Items.Impl
 						arguments:
 						[
 							ItD.V<float>(cooldownBase),
-							ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_BASE)
+							ItD.Stack(cooldownStack, cooldownStackType, "{0:-0.##;-0.##}%", hideThreshold: 0.1f)
 						]));
 				// The base overlay comes first and the quality overlays follow it.
 				return [baseOverlay, .. qualityOverlays];

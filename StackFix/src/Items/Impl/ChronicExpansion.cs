@@ -72,7 +72,7 @@ sealed class ChronicExpansion : ItemFix
 		// Settings are percents, so the 0.01 factor turns a setting of 3.5 into the fraction
 		// 0.035.
 		float CalcDamage(int itemCount)
-			=> ItemStacking.Linear(damageBase.Value * VANILLA_DAMAGE_STACK, damageStack.Value * VANILLA_DAMAGE_STACK, itemCount);
+			=> ItemStacking.Linear(damageBase.Value * 0.01f, damageStack.Value * 0.01f, itemCount);
 
 		// Max damage is per-kill damage times the combo cap. For example, 4.5% per kill at a cap
 		// of 15 shows 67.5%.
@@ -154,7 +154,7 @@ sealed class ChronicExpansion : ItemFix
 			isVanillaBaseDamagePattern
 		))
 		{
-			LogILMismatch(il, $"base damage", "GetIncreasedDamageFromMultiKillBuffsForCharacter");
+			LogILMismatch(il, "base damage", "GetIncreasedDamageFromMultiKillBuffsForCharacter");
 
 			return;
 		}
@@ -174,7 +174,7 @@ sealed class ChronicExpansion : ItemFix
 			isVanillaStackDamagePattern
 		))
 		{
-			LogILMismatch(il, $"stack damage", "GetIncreasedDamageFromMultiKillBuffsForCharacter");
+			LogILMismatch(il, "stack damage", "GetIncreasedDamageFromMultiKillBuffsForCharacter");
 
 			return;
 		}
@@ -199,14 +199,14 @@ sealed class ChronicExpansion : ItemFix
 
 		// This uses the same percent-to-fraction scaling as the stat tooltips, so the game and the
 		// tooltips agree.
-		return damageBase.Value * VANILLA_DAMAGE_STACK;
+		return damageBase.Value * 0.01f;
 	}
 	float ModifyStackDamage(float stackDamage)
 	{
 		if (!Enabled)
 			return stackDamage;
 
-		return damageStack.Value * VANILLA_DAMAGE_STACK;
+		return damageStack.Value * 0.01f;
 	}
 
 	void CharacterBody_GetMaxIncreasedDamageMultiKillBuffsForCharacter(ILContext il)
@@ -221,7 +221,7 @@ sealed class ChronicExpansion : ItemFix
 			isVanillaBaseMaxComboPattern
 		))
 		{
-			LogILMismatch(il, $"base max combo", "GetMaxIncreasedDamageMultiKillBuffsForCharacter");
+			LogILMismatch(il, "base max combo", "GetMaxIncreasedDamageMultiKillBuffsForCharacter");
 
 			return;
 		}
@@ -237,7 +237,7 @@ sealed class ChronicExpansion : ItemFix
 			isVanillaStackMaxComboPattern
 		))
 		{
-			LogILMismatch(il, $"stack max combo", "GetMaxIncreasedDamageMultiKillBuffsForCharacter");
+			LogILMismatch(il, "stack max combo", "GetMaxIncreasedDamageMultiKillBuffsForCharacter");
 
 			return;
 		}

@@ -69,9 +69,9 @@ sealed class EclipseLite : ItemFix
 				// Any other stacking value shows only the base amount.
 				return barrierStackType.Value switch
 				{
-					ModSettings.EclipseLiteBarrierStacking.Linear => ItemStacking.Linear(barrierBase.Value * VANILLA_BARRIER_BASE, barrierStack.Value * VANILLA_BARRIER_BASE, itemCount),
-					ModSettings.EclipseLiteBarrierStacking.Hyperbolic => ItemStacking.Hyperbolic(barrierBase.Value * VANILLA_BARRIER_BASE, barrierStack.Value * VANILLA_BARRIER_BASE, itemCount),
-					_ => barrierBase.Value * VANILLA_BARRIER_BASE
+					ModSettings.EclipseLiteBarrierStacking.Linear => ItemStacking.Linear(barrierBase.Value * 0.01f, barrierStack.Value * 0.01f, itemCount),
+					ModSettings.EclipseLiteBarrierStacking.Hyperbolic => ItemStacking.Hyperbolic(barrierBase.Value * 0.01f, barrierStack.Value * 0.01f, itemCount),
+					_ => barrierBase.Value * 0.01f
 				};
 			})
 		);
@@ -121,7 +121,7 @@ sealed class EclipseLite : ItemFix
 			isEclipseLiteItemPattern,
 			isGetItemCountEffectivePattern))
 		{
-			LogILMismatch(il, $"Eclipse Lite item count", "OnSkillCooldown");
+			LogILMismatch(il, "Eclipse Lite item count", "OnSkillCooldown");
 
 			return;
 		}
@@ -131,7 +131,7 @@ sealed class EclipseLite : ItemFix
 		if (!c.TryGotoNext(MoveType.After,
 			isVanillaBaseBarrierPattern))
 		{
-			LogILMismatch(il, $"base barrier", "OnSkillCooldown");
+			LogILMismatch(il, "base barrier", "OnSkillCooldown");
 
 			return;
 		}
@@ -147,7 +147,7 @@ sealed class EclipseLite : ItemFix
 		if (!c.TryGotoNext(MoveType.After,
 			isVanillaStackBarrierPattern))
 		{
-			LogILMismatch(il, $"stack barrier", "OnSkillCooldown");
+			LogILMismatch(il, "stack barrier", "OnSkillCooldown");
 
 			return;
 		}
@@ -181,17 +181,15 @@ sealed class EclipseLite : ItemFix
 		if (itemCount <= 0)
 			return baseBarrierFactor;
 
-		float barrierBase = this.barrierBase.Value * VANILLA_BARRIER_BASE;
-		float barrierStack = this.barrierStack.Value * VANILLA_BARRIER_BASE;
+		float barrierBase = this.barrierBase.Value * 0.01f;
+		float barrierStack = this.barrierStack.Value * 0.01f;
 
-		float result = barrierStackType.Value switch
+		return barrierStackType.Value switch
 		{
 			ModSettings.EclipseLiteBarrierStacking.Linear => ItemStacking.Linear(barrierBase, barrierStack, itemCount),
 			ModSettings.EclipseLiteBarrierStacking.Hyperbolic => ItemStacking.Hyperbolic(barrierBase, barrierStack, itemCount),
 			_ => baseBarrierFactor
 		};
-
-		return result;
 	}
 
 	/// <summary>

@@ -127,7 +127,7 @@ namespace StackFix.Items.Impl
 
             string description = $"When a large monster is killed, it will always drop an item. "
                 + $"All elites have a {ItD.Utility(ItD.V(baseChance, "{0:0.##}") + "%")} chance of dropping an item"
-                + $"{ItD.Stack(stackChance, stackingType, "+{0:0.##}%", ModSettings.SonorousWhispersChanceStacking.Linear, 0.1f)}.";
+                + $"{ItD.Stack(stackChance, stackingType, "+{0:0.##}%", VANILLA_CHANCE_STACK_TYPE, 0.1f)}.";
 
             LanguageAPI.LanguageOverlay overlay = LanguageAPI.AddOverlay(ItemDef.descriptionToken, description);
             // Quality variants get their own overlays built from the same description.

@@ -80,7 +80,7 @@ namespace StackFix.Items.Impl
                 new RiskOfOptionsCompat.AddIntSliderOptionConfig(Prefix: "+", Suffix: ""));
 
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoCooldownBase,
-                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Suffix: "", Step: VANILLA_DAMAGE_REDUCTION_BASE));
+                new RiskOfOptionsCompat.AddFloatSliderOptionConfig(FormatString: "{0:0.#}s", Suffix: "", Step: 0.1f));
             RiskOfOptionsCompat.AddSliderOption(WarpedEchoCooldownStack,
                 new RiskOfOptionsCompat.AddFloatSliderOptionConfig(Prefix: "+", Step: 0.01f, FormatString: "{0:0.##}", Suffix: "%"));
             RiskOfOptionsCompat.AddChoiceOption(WarpedEchoCooldownStackType);
@@ -157,7 +157,7 @@ namespace StackFix.Items.Impl
                     _ => 1f
                 };
 
-                return MathF.Max(VANILLA_DAMAGE_REDUCTION_BASE, C_Base() * cooldownMultiplier);
+                return MathF.Max(0.1f, C_Base() * cooldownMultiplier);
             }
             #endregion
         }
@@ -182,10 +182,10 @@ namespace StackFix.Items.Impl
             // scaling here.
             var description =
                 $"The next source of damage is {Healing("reduced")}" +
-                $" by {Healing(string.Format("{0:0.##}%", drBase))}{Stack(drStack, drStackType, "+{0:0.##}%", hideThreshold: VANILLA_DAMAGE_REDUCTION_BASE)}" +
-                $" and {Healing("spread")} into {Utility($"{dsBase}{Stack(dsStack, "{0:+0.##;-0.##}", VANILLA_DAMAGE_REDUCTION_BASE)} hits")}." +
+                $" by {Healing(string.Format("{0:0.##}%", drBase))}{Stack(drStack, drStackType, "+{0:0.##}%", hideThreshold: 0.1f)}" +
+                $" and {Healing("spread")} into {Utility($"{dsBase}{Stack(dsStack, "{0:+0.##;-0.##}", 0.1f)} hits")}." +
                 $" All echoed damage is {Utility("non-lethal")} except for the final hit." +
-                $" Recharges every {Utility(string.Format("{0:0.#}s", cBase))}{Stack(cStack, cStackType, "{0:-0.##;-0.##}%", hideThreshold: VANILLA_DAMAGE_REDUCTION_BASE)}.";
+                $" Recharges every {Utility(string.Format("{0:0.#}s", cBase))}{Stack(cStack, cStackType, "{0:-0.##;-0.##}%", hideThreshold: 0.1f)}.";
 
             var descriptionOverlays = new List<LanguageAPI.LanguageOverlay>(){
                 LanguageAPI.AddOverlay(ItemDef.descriptionToken, description)
@@ -282,7 +282,7 @@ namespace StackFix.Items.Impl
                 return vanillaFactor;
 
             // Unity's bool conversion is also false for a destroyed body, not only for null.
-            if (!(bool)self.body)
+            if (!self.body)
                 return vanillaFactor;
 
             var itemCount = self.body.inventory?.GetItemCountEffective(DLC2Content.Items.DelayedDamage) ?? 0;
@@ -312,7 +312,7 @@ namespace StackFix.Items.Impl
             if (!Enabled)
                 return vanillaSpread;
 
-            if (!(bool)self.body)
+            if (!self.body)
                 return vanillaSpread;
 
             var itemCount = self.body.inventory?.GetItemCountEffective(DLC2Content.Items.DelayedDamage) ?? 0;
@@ -381,7 +381,7 @@ namespace StackFix.Items.Impl
 
             // Floors the result at 0.1 seconds, so a large stack bonus cannot drive the recharge
             // to zero or below.
-            return MathF.Max(VANILLA_DAMAGE_REDUCTION_BASE, cBase * cooldownMultiplier);
+            return MathF.Max(0.1f, cBase * cooldownMultiplier);
         }
         #endregion
     }
