@@ -39,9 +39,8 @@ internal record ReplacementPattern(IMatchablePattern Pattern, string Replacement
 				break;
 			}
 
-			switch (pattern)
+			if (pattern is null)
 			{
-			case null:
 				throw new ArgumentNullException(nameof(Pattern));
 			}
 
@@ -68,8 +67,7 @@ internal record ReplacementPattern(IMatchablePattern Pattern, string Replacement
 		
 		if (startIndex < originalDescription.Length)
 		{
-			var final = originalDescription[startIndex ..];
-			strBuilder.Append(final);
+			strBuilder.Append(originalDescription[startIndex ..]);
 		}
 
 		return strBuilder.ToString();
@@ -85,9 +83,7 @@ internal record ReplacementPattern(IMatchablePattern Pattern, string Replacement
 				return new MatchResult(false, -1, 0);
 			}
 
-			int length = MatchString.Length;
-
-			return new MatchResult(true, index, length);
+			return new MatchResult(true, index, MatchString.Length);
 		}
 
 		public override string ToString() => $"[Pattern: \"{MatchString}\"]";

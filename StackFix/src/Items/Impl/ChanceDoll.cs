@@ -121,7 +121,7 @@ namespace StackFix.Items.Impl
 				instr => instr.MatchCallOrCallvirt<Inventory>(nameof(Inventory.GetItemCountEffective)),
 				instr => instr.MatchStloc(out itemCountEffectiveLocalIndex)))
 			{
-				LogILMismatch(il, $"itemCountEffective assignment", nameof(ShrineChanceBehavior.AddShrineStack));
+				LogILMismatch(il, "itemCountEffective assignment", nameof(ShrineChanceBehavior.AddShrineStack));
 				return;
 			}
 
@@ -132,7 +132,7 @@ namespace StackFix.Items.Impl
 				instr => instr.MatchCallOrCallvirt(typeof(CharacterBody), "get_master"),
 				instr => instr.MatchCallOrCallvirt(typeof(Util).FullName, nameof(Util.CheckRoll))))
 			{
-				LogILMismatch(il, $"CheckRoll call", nameof(ShrineChanceBehavior.AddShrineStack));
+				LogILMismatch(il, "CheckRoll call", nameof(ShrineChanceBehavior.AddShrineStack));
 				return;
 			}
 
